@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Threading.Tasks;
 
 internal sealed record VirtualFilesConfig
 {
@@ -16,6 +17,22 @@ internal sealed record VirtualFilesConfig
     public string AccessToken { get; init; } = "";
     public string SyncRootPath { get; init; } = "";
     public string ThumbnailManifestPath { get; init; } = "";
+    public string ProviderName { get; init; } = "ZendeRa";
+    public string ProviderVersion { get; init; } = "1.0";
+    public int? RemoteFolderId { get; init; }
+    public int RefreshIntervalSeconds { get; init; } = 60;
+    public string[] IgnoredPatterns { get; init; } = [];
+    public bool DeleteFromCloudOnLocalDelete { get; init; }
+    public string ThumbnailProviderComHostPath { get; init; } = "";
+    public string? ShellIconPath { get; init; }
+
+    /// <summary>
+    /// The sync host reads the same file as the thumbnail handler, with the same rules.
+    /// </summary>
+    internal static async Task<VirtualFilesConfig> LoadAsync(string path)
+    {
+        return ProviderPaths.ParseConfig(await File.ReadAllTextAsync(path));
+    }
 }
 
 internal sealed record ThumbnailManifest
@@ -81,8 +98,13 @@ internal static class ProviderPaths
 
     internal static VirtualFilesConfig LoadConfig()
     {
+        return ParseConfig(File.ReadAllText(ConfigPath));
+    }
+
+    internal static VirtualFilesConfig ParseConfig(string text)
+    {
         // A leading BOM is stripped because the JSON parser rejects it.
-        var raw = File.ReadAllText(ConfigPath).TrimStart('\uFEFF');
+        var raw = text.TrimStart('\uFEFF');
         var config = JsonSerializer.Deserialize<VirtualFilesConfig>(raw, JsonOptions);
         // Both the base URL and the token are required. Without them, no download can succeed.
         if (config is null || string.IsNullOrWhiteSpace(config.BaseUrl) || string.IsNullOrWhiteSpace(config.AccessToken))

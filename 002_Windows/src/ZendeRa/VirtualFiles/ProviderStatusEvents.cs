@@ -20,7 +20,7 @@ internal static class ProviderStatusEvents
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
     };
 
-    public static void Scan(string phase, int knownItems, int pendingFolders)
+    public static void Scan(string phase, int knownItems, int? pendingFolders = null)
     {
         Write(new
         {

@@ -923,4 +923,84 @@ namespace Windows.Win32.Foundation
         /// </summary>
         private string DebuggerDisplay => ToString();
     }
+
+    /// <summary>
+    /// A COM status code: negative values are failures, so Failed only reads the sign bit.
+    /// </summary>
+    [global::System.Diagnostics.DebuggerDisplay("{Value}")]
+    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.183+73e6125f79.RR")]
+    internal readonly struct HRESULT : global::System.IEquatable<HRESULT>
+    {
+        internal readonly int Value;
+
+        internal HRESULT(int value)
+        {
+            Value = value;
+        }
+
+        public static implicit operator int(HRESULT value) => value.Value;
+
+        public static explicit operator HRESULT(int value) => new HRESULT(value);
+
+        public static bool operator ==(HRESULT left, HRESULT right) => left.Value == right.Value;
+
+        public static bool operator !=(HRESULT left, HRESULT right) => !(left == right);
+
+        /// <inheritdoc/>
+        public bool Equals(HRESULT other) => Value == other.Value;
+
+        /// <inheritdoc/>
+        public override bool Equals(object obj) => obj is HRESULT other && Equals(other);
+
+        /// <inheritdoc/>
+        public override int GetHashCode() => Value.GetHashCode();
+
+        internal bool Succeeded => Value >= 0;
+
+        internal bool Failed => Value < 0;
+
+        /// <summary>
+        /// Eight hex digits, as Windows prints an HRESULT, for example 0x80070490.
+        /// </summary>
+        public override string ToString() => $"0x{Value:X8}";
+    }
+
+    /// <summary>
+    /// The 32-bit Win32 boolean: any value but zero is true.
+    /// </summary>
+    [global::System.Diagnostics.DebuggerDisplay("{Value}")]
+    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.183+73e6125f79.RR")]
+    internal readonly struct BOOL : global::System.IEquatable<BOOL>
+    {
+        internal readonly int Value;
+
+        internal BOOL(int value)
+        {
+            Value = value;
+        }
+
+        internal BOOL(bool value)
+        {
+            Value = value ? 1 : 0;
+        }
+
+        public static implicit operator bool(BOOL value) => value.Value != 0;
+
+        public static implicit operator BOOL(bool value) => new BOOL(value);
+
+        public static explicit operator BOOL(int value) => new BOOL(value);
+
+        public static bool operator ==(BOOL left, BOOL right) => left.Value == right.Value;
+
+        public static bool operator !=(BOOL left, BOOL right) => !(left == right);
+
+        /// <inheritdoc/>
+        public bool Equals(BOOL other) => Value == other.Value;
+
+        /// <inheritdoc/>
+        public override bool Equals(object obj) => obj is BOOL other && Equals(other);
+
+        /// <inheritdoc/>
+        public override int GetHashCode() => Value.GetHashCode();
+    }
 }
