@@ -461,6 +461,9 @@ internal sealed class VirtualSyncRootHost : IDisposable
         }
 
         CancellationTokenSource debounce = CancellationTokenSource.CreateLinkedTokenSource(hostCancellationToken);
+        // The token is taken now, because a newer request for the same path may dispose the source
+        // before the task below starts.
+        CancellationToken debounceToken = debounce.Token;
         // Each path keeps only the newest debounce. Queueing again cancels and disposes the
         // earlier token source, whose delay then ends with OperationCanceledException. Only the
         // task whose source is still stored removes it in finally.
@@ -485,15 +488,15 @@ internal sealed class VirtualSyncRootHost : IDisposable
         {
             try
             {
-                await Task.Delay(LocalUploadDebounceDelay, debounce.Token);
+                await Task.Delay(LocalUploadDebounceDelay, debounceToken);
 
                 if (Directory.Exists(fullPath))
                 {
-                    await UploadLocalFolderAsync(relativePath, debounce.Token);
+                    await UploadLocalFolderAsync(relativePath, debounceToken);
                 }
                 else
                 {
-                    await UploadLocalFileAsync(relativePath, debounce.Token);
+                    await UploadLocalFileAsync(relativePath, debounceToken);
                 }
             }
             catch (OperationCanceledException)

@@ -235,7 +235,9 @@ internal sealed class ZendeRaApi : IDisposable
 
         protected override bool TryComputeLength(out long length)
         {
-            length = new FileInfo(path).Length;
+            // Taken from the opened file, as the body is, so a linked file reports its data's size.
+            using FileStream file = File.OpenRead(path);
+            length = file.Length;
             return true;
         }
     }
