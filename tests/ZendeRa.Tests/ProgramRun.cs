@@ -3,31 +3,22 @@ using System.Diagnostics;
 namespace ZendeRa.Tests;
 
 /// <summary>
-/// Runs the built ZendeRa.VirtualFiles program as a user does, with its own environment.
+/// Runs a command to its end, as a user does in a shell, and keeps what it printed.
 /// </summary>
 internal sealed record ProgramRun(int ExitCode, string Output, string Error)
 {
     internal static string ProgramPath => Path.Combine(AppContext.BaseDirectory, "ZendeRa.VirtualFiles.dll");
 
-    internal static ProcessStartInfo StartInfo(string arguments, IDictionary<string, string>? environment = null)
+    internal static Task<ProgramRun> RunAsync(params string[] arguments)
     {
-        var startInfo = new ProcessStartInfo("dotnet", $"\"{ProgramPath}\" {arguments}")
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            RedirectStandardInput = true,
-        };
-        foreach (var (name, value) in environment ?? new Dictionary<string, string>())
-        {
-            startInfo.Environment[name] = value;
-        }
-
-        return startInfo;
+        return RunAsync(new ProcessStartInfo("dotnet", [ProgramPath, .. arguments]));
     }
 
-    internal static async Task<ProgramRun> RunAsync(string arguments, IDictionary<string, string>? environment = null)
+    internal static async Task<ProgramRun> RunAsync(ProcessStartInfo startInfo)
     {
-        using Process process = Process.Start(StartInfo(arguments, environment))!;
+        startInfo.RedirectStandardOutput = true;
+        startInfo.RedirectStandardError = true;
+        using Process process = Process.Start(startInfo)!;
         Task<string> output = process.StandardOutput.ReadToEndAsync();
         Task<string> error = process.StandardError.ReadToEndAsync();
         await process.WaitForExitAsync().WaitAsync(TimeSpan.FromMinutes(1));
