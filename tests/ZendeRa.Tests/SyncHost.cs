@@ -159,9 +159,22 @@ internal sealed class SyncHost : IAsyncDisposable
 
     internal static async Task WaitUntilAsync(Func<Task<bool>> condition)
     {
+        // A file or entry may be missing for a moment while the program replaces it, so a failing
+        // look is tried again until the deadline.
         DateTime deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!await condition())
+        while (true)
         {
+            try
+            {
+                if (await condition())
+                {
+                    return;
+                }
+            }
+            catch (Exception) when (DateTime.UtcNow < deadline)
+            {
+            }
+
             if (DateTime.UtcNow > deadline)
             {
                 throw new TimeoutException("Condition not met in 30 seconds.");

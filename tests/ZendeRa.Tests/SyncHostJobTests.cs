@@ -95,7 +95,8 @@ public sealed class SyncHostJobTests : IAsyncLifetime
     public async Task AChangedFileReplacesTheRemoteOne()
     {
         await host.UploadAsync("draft.txt", "first");
-        await host.StartAsync();
+        // No pull meanwhile: the old remote entry is gone for a moment before the new one is in.
+        await host.StartAsync(refreshIntervalSeconds: 300);
         await Task.Delay(ProviderManagedWindow);
 
         host.WriteLocal("draft.txt", "second");

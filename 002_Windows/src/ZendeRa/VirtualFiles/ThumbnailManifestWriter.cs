@@ -43,8 +43,11 @@ internal sealed class ThumbnailManifestWriter
         var path = ProviderPaths.GetManifestPath(config);
         lock (gate)
         {
+            // Explorer reads the manifest from another process at any time, so it is replaced
+            // whole rather than rewritten in place.
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.WriteAllText(path, JsonSerializer.Serialize(manifest));
+            File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(manifest));
+            File.Move(path + ".tmp", path, overwrite: true);
         }
     }
 }
