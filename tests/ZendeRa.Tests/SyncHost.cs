@@ -221,3 +221,27 @@ internal sealed class SyncHost : IAsyncDisposable
     [DllImport("libc", SetLastError = true)]
     private static extern int kill(int pid, int signal);
 }
+
+/// <summary>
+/// Each test gets its own program, server stand-in and folders.
+/// </summary>
+public abstract class SyncHostTests : IAsyncLifetime
+{
+    /// <summary>
+    /// The host ignores watcher events and deletes for paths it changed itself during the last 5
+    /// seconds, so a test that acts on a fresh placeholder waits this long first.
+    /// </summary>
+    private protected static readonly TimeSpan ProviderManagedWindow = TimeSpan.FromSeconds(5.5);
+
+    private protected SyncHost host = null!;
+
+    public async Task InitializeAsync()
+    {
+        host = await SyncHost.PrepareAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await host.DisposeAsync();
+    }
+}

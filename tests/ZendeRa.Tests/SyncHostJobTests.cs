@@ -8,25 +8,8 @@ namespace ZendeRa.Tests;
 /// --config`, driven through the folder and the stand-in's application requests, and checked on the
 /// server and on disk.
 /// </summary>
-public sealed class SyncHostJobTests : IAsyncLifetime
+public sealed class SyncHostJobTests : SyncHostTests
 {
-    /// <summary>
-    /// The host ignores watcher events for paths it changed itself during the last 5 seconds.
-    /// </summary>
-    private static readonly TimeSpan ProviderManagedWindow = TimeSpan.FromSeconds(5.5);
-
-    private SyncHost host = null!;
-
-    public async Task InitializeAsync()
-    {
-        host = await SyncHost.PrepareAsync();
-    }
-
-    public async Task DisposeAsync()
-    {
-        await host.DisposeAsync();
-    }
-
     [Fact]
     public async Task StartPullsTheRemoteTreeIntoPlaceholders()
     {

@@ -6,22 +6,8 @@ namespace ZendeRa.Tests;
 /// <summary>
 /// The rules the sync jobs rest on, through the running program as in SyncHostJobTests.
 /// </summary>
-public sealed class SyncHostRuleTests : IAsyncLifetime
+public sealed class SyncHostRuleTests : SyncHostTests
 {
-    private static readonly TimeSpan ProviderManagedWindow = TimeSpan.FromSeconds(5.5);
-
-    private SyncHost host = null!;
-
-    public async Task InitializeAsync()
-    {
-        host = await SyncHost.PrepareAsync();
-    }
-
-    public async Task DisposeAsync()
-    {
-        await host.DisposeAsync();
-    }
-
     [Fact]
     public async Task TheFirstPullRenamesEncodedNamesAndMergesANestedSameNameFolder()
     {
