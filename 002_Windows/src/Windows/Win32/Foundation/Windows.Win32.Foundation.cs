@@ -955,8 +955,6 @@ namespace Windows.Win32.Foundation
         /// <inheritdoc/>
         public override int GetHashCode() => Value.GetHashCode();
 
-        internal bool Succeeded => Value >= 0;
-
         internal bool Failed => Value < 0;
 
         /// <summary>
@@ -979,14 +977,7 @@ namespace Windows.Win32.Foundation
             Value = value;
         }
 
-        internal BOOL(bool value)
-        {
-            Value = value ? 1 : 0;
-        }
-
         public static implicit operator bool(BOOL value) => value.Value != 0;
-
-        public static implicit operator BOOL(bool value) => new BOOL(value);
 
         public static explicit operator BOOL(int value) => new BOOL(value);
 

@@ -83,21 +83,15 @@ namespace Windows.Win32.Storage.CloudFilters
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.183+73e6125f79.RR")]
     internal enum CF_HYDRATION_POLICY_PRIMARY : ushort
     {
-        CF_HYDRATION_POLICY_PARTIAL = 0,
-        CF_HYDRATION_POLICY_PROGRESSIVE = 1,
         CF_HYDRATION_POLICY_FULL = 2,
-        CF_HYDRATION_POLICY_ALWAYS_FULL = 3,
     }
 
     [global::System.Flags]
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.183+73e6125f79.RR")]
     internal enum CF_HYDRATION_POLICY_MODIFIER : ushort
     {
-        CF_HYDRATION_POLICY_MODIFIER_NONE = 0x0,
-        CF_HYDRATION_POLICY_MODIFIER_VALIDATION_REQUIRED = 0x1,
         CF_HYDRATION_POLICY_MODIFIER_STREAMING_ALLOWED = 0x2,
         CF_HYDRATION_POLICY_MODIFIER_AUTO_DEHYDRATION_ALLOWED = 0x4,
-        CF_HYDRATION_POLICY_MODIFIER_ALLOW_FULL_RESTART_HYDRATION = 0x8,
     }
 
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.183+73e6125f79.RR")]
@@ -110,8 +104,6 @@ namespace Windows.Win32.Storage.CloudFilters
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.183+73e6125f79.RR")]
     internal enum CF_POPULATION_POLICY_PRIMARY : ushort
     {
-        CF_POPULATION_POLICY_PARTIAL = 0,
-        CF_POPULATION_POLICY_FULL = 2,
         CF_POPULATION_POLICY_ALWAYS_FULL = 3,
     }
 
@@ -120,7 +112,6 @@ namespace Windows.Win32.Storage.CloudFilters
     internal enum CF_POPULATION_POLICY_MODIFIER : ushort
     {
         CF_POPULATION_POLICY_MODIFIER_NONE = 0x0,
-        CF_POPULATION_POLICY_MODIFIER_SUPPRESS_ON_DEMAND_POPULATION = 0x1,
     }
 
     [global::System.Flags]
@@ -128,7 +119,6 @@ namespace Windows.Win32.Storage.CloudFilters
     internal enum CF_HARDLINK_POLICY : uint
     {
         CF_HARDLINK_POLICY_NONE = 0x0,
-        CF_HARDLINK_POLICY_ALLOWED = 0x1,
     }
 
     [global::System.Flags]
@@ -136,16 +126,12 @@ namespace Windows.Win32.Storage.CloudFilters
     internal enum CF_PLACEHOLDER_MANAGEMENT_POLICY : uint
     {
         CF_PLACEHOLDER_MANAGEMENT_POLICY_DEFAULT = 0x0,
-        CF_PLACEHOLDER_MANAGEMENT_POLICY_CREATE_UNRESTRICTED = 0x1,
-        CF_PLACEHOLDER_MANAGEMENT_POLICY_CONVERT_TO_UNRESTRICTED = 0x2,
-        CF_PLACEHOLDER_MANAGEMENT_POLICY_UPDATE_UNRESTRICTED = 0x4,
     }
 
     [global::System.Flags]
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.183+73e6125f79.RR")]
     internal enum CF_REGISTER_FLAGS : uint
     {
-        CF_REGISTER_FLAG_NONE = 0x0,
         CF_REGISTER_FLAG_UPDATE = 0x1,
         CF_REGISTER_FLAG_DISABLE_ON_DEMAND_POPULATION_ON_ROOT = 0x2,
         CF_REGISTER_FLAG_MARK_IN_SYNC_ON_ROOT = 0x4,
@@ -155,7 +141,6 @@ namespace Windows.Win32.Storage.CloudFilters
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.183+73e6125f79.RR")]
     internal enum CF_CONNECT_FLAGS : uint
     {
-        CF_CONNECT_FLAG_NONE = 0x0,
         CF_CONNECT_FLAG_REQUIRE_PROCESS_INFO = 0x2,
         CF_CONNECT_FLAG_REQUIRE_FULL_FILE_PATH = 0x4,
         CF_CONNECT_FLAG_BLOCK_SELF_IMPLICIT_HYDRATION = 0x8,
@@ -176,18 +161,11 @@ namespace Windows.Win32.Storage.CloudFilters
     internal enum CF_CALLBACK_TYPE : uint
     {
         CF_CALLBACK_TYPE_FETCH_DATA = 0,
-        CF_CALLBACK_TYPE_VALIDATE_DATA = 1,
         CF_CALLBACK_TYPE_CANCEL_FETCH_DATA = 2,
-        CF_CALLBACK_TYPE_FETCH_PLACEHOLDERS = 3,
-        CF_CALLBACK_TYPE_CANCEL_FETCH_PLACEHOLDERS = 4,
-        CF_CALLBACK_TYPE_NOTIFY_FILE_OPEN_COMPLETION = 5,
-        CF_CALLBACK_TYPE_NOTIFY_FILE_CLOSE_COMPLETION = 6,
         CF_CALLBACK_TYPE_NOTIFY_DEHYDRATE = 7,
         CF_CALLBACK_TYPE_NOTIFY_DEHYDRATE_COMPLETION = 8,
         CF_CALLBACK_TYPE_NOTIFY_DELETE = 9,
         CF_CALLBACK_TYPE_NOTIFY_DELETE_COMPLETION = 10,
-        CF_CALLBACK_TYPE_NOTIFY_RENAME = 11,
-        CF_CALLBACK_TYPE_NOTIFY_RENAME_COMPLETION = 12,
         CF_CALLBACK_TYPE_NONE = 0xFFFFFFFF,
     }
 
@@ -267,8 +245,6 @@ namespace Windows.Win32.Storage.CloudFilters
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.183+73e6125f79.RR")]
     internal enum CF_CALLBACK_DELETE_FLAGS : uint
     {
-        CF_CALLBACK_DELETE_FLAG_NONE = 0x0,
-        CF_CALLBACK_DELETE_FLAG_IS_DIRECTORY = 0x1,
         CF_CALLBACK_DELETE_FLAG_IS_UNDELETE = 0x2,
     }
 
@@ -310,11 +286,8 @@ namespace Windows.Win32.Storage.CloudFilters
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.183+73e6125f79.RR")]
     internal enum CF_PLACEHOLDER_CREATE_FLAGS : uint
     {
-        CF_PLACEHOLDER_CREATE_FLAG_NONE = 0x0,
         CF_PLACEHOLDER_CREATE_FLAG_DISABLE_ON_DEMAND_POPULATION = 0x1,
         CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC = 0x2,
-        CF_PLACEHOLDER_CREATE_FLAG_SUPERSEDE = 0x4,
-        CF_PLACEHOLDER_CREATE_FLAG_ALWAYS_FULL = 0x8,
     }
 
     [global::System.Flags]
@@ -322,19 +295,13 @@ namespace Windows.Win32.Storage.CloudFilters
     internal enum CF_CREATE_FLAGS : uint
     {
         CF_CREATE_FLAG_NONE = 0x0,
-        CF_CREATE_FLAG_STOP_ON_ERROR = 0x1,
     }
 
     [global::System.Flags]
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.183+73e6125f79.RR")]
     internal enum CF_CONVERT_FLAGS : uint
     {
-        CF_CONVERT_FLAG_NONE = 0x0,
         CF_CONVERT_FLAG_MARK_IN_SYNC = 0x1,
-        CF_CONVERT_FLAG_DEHYDRATE = 0x2,
-        CF_CONVERT_FLAG_ENABLE_ON_DEMAND_POPULATION = 0x4,
-        CF_CONVERT_FLAG_ALWAYS_FULL = 0x8,
-        CF_CONVERT_FLAG_FORCE_CONVERT_TO_CLOUD_FILE = 0x10,
     }
 
     [global::System.Flags]
@@ -342,17 +309,12 @@ namespace Windows.Win32.Storage.CloudFilters
     internal enum CF_DEHYDRATE_FLAGS : uint
     {
         CF_DEHYDRATE_FLAG_NONE = 0x0,
-        CF_DEHYDRATE_FLAG_BACKGROUND = 0x1,
     }
 
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.183+73e6125f79.RR")]
     internal enum CF_PIN_STATE : int
     {
-        CF_PIN_STATE_UNSPECIFIED = 0,
-        CF_PIN_STATE_PINNED = 1,
         CF_PIN_STATE_UNPINNED = 2,
-        CF_PIN_STATE_EXCLUDED = 3,
-        CF_PIN_STATE_INHERIT = 4,
     }
 
     [global::System.Flags]
@@ -361,14 +323,11 @@ namespace Windows.Win32.Storage.CloudFilters
     {
         CF_SET_PIN_FLAG_NONE = 0x0,
         CF_SET_PIN_FLAG_RECURSE = 0x1,
-        CF_SET_PIN_FLAG_RECURSE_ONLY = 0x2,
-        CF_SET_PIN_FLAG_RECURSE_STOP_ON_ERROR = 0x4,
     }
 
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.183+73e6125f79.RR")]
     internal enum CF_IN_SYNC_STATE : int
     {
-        CF_IN_SYNC_STATE_NOT_IN_SYNC = 0,
         CF_IN_SYNC_STATE_IN_SYNC = 1,
     }
 
@@ -398,13 +357,8 @@ namespace Windows.Win32.Storage.CloudFilters
     internal enum CF_OPERATION_TYPE : int
     {
         CF_OPERATION_TYPE_TRANSFER_DATA = 0,
-        CF_OPERATION_TYPE_RETRIEVE_DATA = 1,
-        CF_OPERATION_TYPE_ACK_DATA = 2,
-        CF_OPERATION_TYPE_RESTART_HYDRATION = 3,
-        CF_OPERATION_TYPE_TRANSFER_PLACEHOLDERS = 4,
         CF_OPERATION_TYPE_ACK_DEHYDRATE = 5,
         CF_OPERATION_TYPE_ACK_DELETE = 6,
-        CF_OPERATION_TYPE_ACK_RENAME = 7,
     }
 
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.183+73e6125f79.RR")]
