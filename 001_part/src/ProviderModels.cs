@@ -293,7 +293,11 @@ internal sealed class ThumbnailStore
         // The COM call is synchronous, so the async read blocks here.
         var bytes = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
         Directory.CreateDirectory(Path.GetDirectoryName(cachePath)!);
-        File.WriteAllBytes(cachePath, bytes);
+        // Written beside it and moved in, so a concurrent request or a crash never leaves a
+        // partial image under the cache name.
+        var temporaryPath = cachePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        File.WriteAllBytes(temporaryPath, bytes);
+        File.Move(temporaryPath, cachePath, overwrite: true);
         return bytes;
     }
 

@@ -238,6 +238,9 @@ internal sealed class VirtualSyncRootHost : IDisposable
         // recurse, this also resets every placeholder below it.
         EnsureCloudState(config.SyncRootPath, isDirectory: true);
 
+        // An entry that a local upload adds while the pull runs is missing from the listing, yet
+        // not stale.
+        HashSet<string> knownBeforeListing = knownPlaceholders.Keys.ToHashSet(StringComparer.OrdinalIgnoreCase);
         IReadOnlyList<RemotePlaceholderEntry> remoteEntries = await api.ListPlaceholdersAsync(config.RemoteFolderId, cancellationToken);
         remoteEntries = await RenameMimeEncodedRemoteEntriesAsync(remoteEntries, cancellationToken);
         remoteEntries = await RepairSameNameRemoteDuplicatesAsync(remoteEntries, cancellationToken);
@@ -255,7 +258,7 @@ internal sealed class VirtualSyncRootHost : IDisposable
         }
 
         ProviderStatusEvents.Scan("progress", knownPlaceholders.Count);
-        RemoveStalePlaceholders(remoteEntries);
+        RemoveStalePlaceholders(remoteEntries, knownBeforeListing);
         RemoveIgnoredLocalArtifacts();
         RemoveEmptySameNameLocalDuplicateFolders();
         CleanupSuppressedDeletes();
@@ -425,6 +428,7 @@ internal sealed class VirtualSyncRootHost : IDisposable
 
             RemotePlaceholderEntry newEntry = new(updatedEntry, NormalizeRelativePath(newRelativePath));
             knownPlaceholders[newEntry.RelativePath] = newEntry;
+            locallyHiddenCloudPaths.TryRemove(newEntry.RelativePath, out _);
 
             if (!newEntry.IsFolder && File.Exists(newFullPath))
             {
@@ -707,13 +711,6 @@ internal sealed class VirtualSyncRootHost : IDisposable
 
             int? parentId = await EnsureRemoteParentFolderAsync(uploadRelativePath, cancellationToken);
 
-            if (existingPlaceholder is not null)
-            {
-                // The old remote entry is permanently deleted before the new upload starts. If the
-                // upload then fails, the remote has neither version until the retry succeeds.
-                await api.DeleteEntriesAsync(new[] { existingPlaceholder.Entry.Id }, permanentlyDelete: true, existingPlaceholder.Entry.WorkspaceId, cancellationToken);
-            }
-
             using CancellationTokenSource uploadTimeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             DateTimeOffset lastProgressAt = DateTimeOffset.UtcNow;
             long lastBytesDone = -1;
@@ -755,6 +752,13 @@ internal sealed class VirtualSyncRootHost : IDisposable
                 throw new TimeoutException("Upload gik i staa uden fremdrift: " + uploadRelativePath, canceledEx);
             }
 
+            if (existingPlaceholder is not null)
+            {
+                // The old remote entry is permanently deleted only after the new upload succeeded,
+                // so a failed upload leaves it, and the pull keeps the local file.
+                await api.DeleteEntriesAsync(new[] { existingPlaceholder.Entry.Id }, permanentlyDelete: true, existingPlaceholder.Entry.WorkspaceId, cancellationToken);
+            }
+
             string desiredName = Path.GetFileName(uploadRelativePath);
             // The server may store a different name than requested, so the entry is renamed
             // afterwards to keep the remote name equal to the local file name.
@@ -783,6 +787,14 @@ internal sealed class VirtualSyncRootHost : IDisposable
 
             RemotePlaceholderEntry entry = new(uploaded, NormalizeRelativePath(uploadRelativePath));
             knownPlaceholders[entry.RelativePath] = entry;
+            locallyHiddenCloudPaths.TryRemove(entry.RelativePath, out _);
+            // A save during the upload was ignored while the path was active, so the newer file is
+            // kept and the retry uploads it over the entry just uploaded.
+            if (File.GetLastWriteTimeUtc(fullPath) != fileInfo.LastWriteTimeUtc)
+            {
+                throw new IOException("Filen blev aendret under upload og uploades igen: " + uploadRelativePath);
+            }
+
             // After a successful upload the local full file is replaced by an in-sync placeholder,
             // which frees the local data.
             ReplaceLocalFileWithPlaceholder(entry, fullPath);
@@ -1039,6 +1051,7 @@ internal sealed class VirtualSyncRootHost : IDisposable
                 ?? await api.CreateFolderAsync(part, parentId, cancellationToken);
             RemotePlaceholderEntry entry = new(folder, currentPath);
             knownPlaceholders[currentPath] = entry;
+            locallyHiddenCloudPaths.TryRemove(currentPath, out _);
             parentId = folder.Id;
             placeholder = entry;
             EnsureLocalFolderPlaceholder(entry);
@@ -1273,7 +1286,12 @@ internal sealed class VirtualSyncRootHost : IDisposable
             }
         }
 
-        if (File.Exists(fullPath) || Directory.Exists(fullPath))
+        // A file with an upload queued, running or waiting for its retry holds local edits, which
+        // marking it in sync and dehydrating it would discard.
+        if ((File.Exists(fullPath) || Directory.Exists(fullPath))
+            && !pendingLocalUploads.ContainsKey(entry.RelativePath)
+            && !activeLocalUploads.ContainsKey(entry.RelativePath)
+            && !localUploadFailureCounts.ContainsKey(entry.RelativePath))
         {
             EnsureCloudState(fullPath, entry.IsFolder);
         }
@@ -1491,11 +1509,11 @@ internal sealed class VirtualSyncRootHost : IDisposable
         }
     }
 
-    private void RemoveStalePlaceholders(IReadOnlyList<RemotePlaceholderEntry> remoteEntries)
+    private void RemoveStalePlaceholders(IReadOnlyList<RemotePlaceholderEntry> remoteEntries, IReadOnlySet<string> knownBeforeListing)
     {
         HashSet<string> remotePaths = remoteEntries.Select(entry => entry.RelativePath).ToHashSet(StringComparer.OrdinalIgnoreCase);
         RemotePlaceholderEntry[] staleEntries = knownPlaceholders.Values
-            .Where(entry => !remotePaths.Contains(entry.RelativePath))
+            .Where(entry => !remotePaths.Contains(entry.RelativePath) && knownBeforeListing.Contains(entry.RelativePath))
             .OrderByDescending(entry => entry.RelativePath.Count(character => character == '/'))
             .ThenByDescending(entry => entry.RelativePath.Length)
             .ToArray();
@@ -2099,8 +2117,9 @@ internal sealed class VirtualSyncRootHost : IDisposable
                     }
                     else
                     {
-                        // Hidden paths are never removed from this set, so the entry and
-                        // everything below it stays out of local sync for the life of this host.
+                        // A hidden path leaves this set only when a local item is uploaded or
+                        // renamed to it. Until then the entry and everything below it stays out
+                        // of local sync.
                         locallyHiddenCloudPaths[payload.RelativePath] = 0;
                         Console.WriteLine("Lokal sletning uden cloud-sletning: " + payload.RelativePath);
                     }

@@ -85,6 +85,14 @@ internal sealed class ServerStandIn : IDisposable
         return new VirtualFilesConfig { BaseUrl = BaseUrl, AccessToken = Token, SyncRootPath = syncRootPath };
     }
 
+    /// <summary>
+    /// Stops (SIGSTOP) or resumes (SIGCONT) the server, so a request waits as on a stalled line.
+    /// </summary>
+    internal void Pause(bool paused)
+    {
+        SyncHost.kill(process.Id, paused ? 19 : 18);
+    }
+
     public void Dispose()
     {
         process.Kill(entireProcessTree: true);

@@ -219,7 +219,7 @@ internal sealed class SyncHost : IAsyncDisposable
     }
 
     [DllImport("libc", SetLastError = true)]
-    private static extern int kill(int pid, int signal);
+    internal static extern int kill(int pid, int signal);
 }
 
 /// <summary>

@@ -78,8 +78,7 @@ public sealed class SyncHostJobTests : SyncHostTests
     public async Task AChangedFileReplacesTheRemoteOne()
     {
         await host.UploadAsync("draft.txt", "first");
-        // No pull meanwhile: the old remote entry is gone for a moment before the new one is in.
-        await host.StartAsync(refreshIntervalSeconds: 300);
+        await host.StartAsync();
         await Task.Delay(ProviderManagedWindow);
 
         host.WriteLocal("draft.txt", "second");

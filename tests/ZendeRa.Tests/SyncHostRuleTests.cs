@@ -89,6 +89,66 @@ public sealed class SyncHostRuleTests : SyncHostTests
     }
 
     [Fact]
+    public async Task AFileSavedAgainDuringItsUploadIsKeptForTheRetry()
+    {
+        await host.StartAsync(refreshIntervalSeconds: 300);
+        // Larger than the socket buffers, so the upload waits on the paused server with the file open.
+        host.Server.Pause(true);
+        host.WriteLocal("video.bin", new string('1', 32 << 20));
+        await SyncHost.WaitUntilAsync(() => host.Output.Contains("\"phase\":\"progress\",\"direction\":\"upload\",\"id\":\"upload:video.bin\""));
+
+        host.WriteLocal("video.bin", "saved again");
+        await Task.Delay(1000);
+        host.Server.Pause(false);
+
+        await SyncHost.WaitUntilAsync(() => host.Output.Contains("\"phase\":\"complete\",\"direction\":\"upload\",\"id\":\"upload:video.bin\"")
+            || host.Output.Contains("Uploader igen om 30 sekunder: video.bin"));
+        Assert.False(host.IsPlaceholder("video.bin"));
+        Assert.Equal("saved again", File.ReadAllText(host.LocalPath("video.bin")));
+    }
+
+    [Fact]
+    public async Task AFailedUploadOfAnEditKeepsTheRemoteEntryAndTheLocalFile()
+    {
+        await host.UploadAsync("budget.txt", "first");
+        await host.StartAsync();
+        await Task.Delay(ProviderManagedWindow);
+        // Without its data folder the server stand-in fails every upload.
+        Directory.Move(host.Server.DataPath, host.Server.DataPath + "-away");
+
+        host.WriteLocal("budget.txt", "second");
+        await SyncHost.WaitUntilAsync(() => host.Output.Contains("Uploader igen om 30 sekunder: budget.txt"));
+        int pulls = CompletedPulls();
+        await SyncHost.WaitUntilAsync(() => CompletedPulls() >= pulls + 2);
+
+        Assert.Equal("second", File.ReadAllText(host.LocalPath("budget.txt")));
+        Assert.Equal(["budget.txt"], await host.RemotePathsAsync());
+    }
+
+    [Fact]
+    public async Task AFolderUploadedWhileAPullListsIsNotTakenForStale()
+    {
+        for (int folder = 0; folder < 50; folder++)
+        {
+            await host.Api.CreateFolderAsync("Folder " + folder, null, CancellationToken.None);
+        }
+
+        await host.StartAsync();
+        // The next pull's listing is held back while the new folder is created locally; the pull
+        // then lists 50 folders more while that folder's upload adds it.
+        host.Server.Pause(true);
+        Directory.CreateDirectory(host.LocalPath("Minutes"));
+        host.WriteLocal("Minutes/draft.tmp", "not saved yet");
+        await Task.Delay(2000);
+        host.Server.Pause(false);
+
+        int pulls = CompletedPulls();
+        await SyncHost.WaitUntilAsync(() => CompletedPulls() >= pulls + 2);
+        Assert.Contains("Minutes", await host.RemotePathsAsync());
+        Assert.True(File.Exists(host.LocalPath("Minutes/draft.tmp")));
+    }
+
+    [Fact]
     public async Task WithoutCloudDeletionALocalDeleteIsOnlyHiddenLocally()
     {
         await host.UploadAsync("keep.txt", "keep");
@@ -103,6 +163,13 @@ public sealed class SyncHostRuleTests : SyncHostTests
         Assert.Contains("Lokal sletning uden cloud-sletning: keep.txt", host.Output);
         Assert.False(File.Exists(host.LocalPath("keep.txt")));
         Assert.Equal(["keep.txt"], await host.RemotePathsAsync());
+
+        // A new file saved at the hidden path is uploaded and stays.
+        host.WriteLocal("keep.txt", "new");
+        await SyncHost.WaitUntilAsync(() => host.IsPlaceholder("keep.txt"));
+        pulls = CompletedPulls();
+        await SyncHost.WaitUntilAsync(() => CompletedPulls() >= pulls + 2);
+        Assert.True(host.IsPlaceholder("keep.txt"));
     }
 
     private int CompletedPulls()

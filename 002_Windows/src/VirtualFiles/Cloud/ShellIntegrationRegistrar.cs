@@ -165,7 +165,7 @@ internal static class ShellIntegrationRegistrar
 
 		using var inprocServer = clsidKey.CreateSubKey("InprocServer32", true)
 			?? throw new InvalidOperationException("Kunne ikke oprette thumbnail InprocServer32-nøgle.");
-		inprocServer.SetValue(string.Empty, thumbnailProviderComHostPath, RegistryValueKind.String);
+		inprocServer.SetValue(string.Empty, thumbnailProviderComHostPath, RegistryValueKind.ExpandString);
 		inprocServer.SetValue("ThreadingModel", "Apartment", RegistryValueKind.String);
 
 		using var appIdKey = currentUser.CreateSubKey(
