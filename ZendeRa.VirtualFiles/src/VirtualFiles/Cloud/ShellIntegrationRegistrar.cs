@@ -20,7 +20,7 @@ internal static class ShellIntegrationRegistrar
 	private const int ShellFolderAttributes = unchecked((int)0xF080004D);
 	private const string NamespaceClsid = "{2D54D0F3-683A-44CA-B904-FF766BC9C967}";
 	private const string ShellFolderInstanceClsid = "{0E5AAE11-A475-4C5B-AB00-C66DE400274E}";
-	private const string ThumbnailProviderClsid = "{D15E6B08-78CC-4D4A-B326-AB660A7726B4}";
+	private const string ThumbnailProviderClsid = ComIds.ThumbnailProviderClsidWithBraces;
 	private const string ThumbnailProviderAppId = "{E4F8948A-A91D-48F1-9A2C-32D86A8FCF64}";
 	private const string ThumbnailProviderName = "ZendeRa Thumbnail Provider";
 	private const string ThumbnailProviderAppName = "ZendeRa Thumbnail Shell Extension";
