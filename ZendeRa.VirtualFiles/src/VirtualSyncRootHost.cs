@@ -6,23 +6,6 @@ using Microsoft.Win32.SafeHandles;
 using Windows.Win32;
 using Windows.Win32.Foundation;
 using Windows.Win32.Storage.CloudFilters;
-using FileAccess = System.IO.FileAccess;
-using FileAttributes = System.IO.FileAttributes;
-using FileMode = System.IO.FileMode;
-using FileOptions = System.IO.FileOptions;
-using FileShare = System.IO.FileShare;
-using FileStream = System.IO.FileStream;
-using Path = System.IO.Path;
-using Convert = System.Convert;
-using Directory = System.IO.Directory;
-using File = System.IO.File;
-using FileInfo = System.IO.FileInfo;
-using FileSystemEventArgs = System.IO.FileSystemEventArgs;
-using FileSystemWatcher = System.IO.FileSystemWatcher;
-using Math = System.Math;
-using NotifyFilters = System.IO.NotifyFilters;
-using RenamedEventArgs = System.IO.RenamedEventArgs;
-using Timer = System.Threading.Timer;
 
 internal sealed class VirtualSyncRootHost : IDisposable
 {
@@ -1237,14 +1220,14 @@ internal sealed class VirtualSyncRootHost : IDisposable
             fixed (byte* identityPointer = identity)
             {
                 // The converted USN is requested but not used.
-                long convertedUsnAsUlonglong = 0;
+                long convertUsn = 0;
                 CloudFilterHelpers.ThrowOnFailure(
                     PInvoke.CfConvertToPlaceholder(
                         handle,
                         identity.Length == 0 ? null : identityPointer,
                         checked((uint)identity.Length),
                         CF_CONVERT_FLAGS.CF_CONVERT_FLAG_MARK_IN_SYNC,
-                        &convertedUsnAsUlonglong,
+                        &convertUsn,
                         null),
                     "Kunne ikke konvertere lokal mappe til placeholder: " + fullPath);
             }
@@ -1647,9 +1630,9 @@ internal sealed class VirtualSyncRootHost : IDisposable
 
         if (normalizedPattern.EndsWith("/**", StringComparison.Ordinal))
         {
-            string foldProjection = normalizedPattern[..^3].TrimEnd('/');
-            return string.Equals(relativePath, foldProjection, StringComparison.OrdinalIgnoreCase)
-                || relativePath.StartsWith(foldProjection + "/", StringComparison.OrdinalIgnoreCase);
+            string folderPath = normalizedPattern[..^3].TrimEnd('/');
+            return string.Equals(relativePath, folderPath, StringComparison.OrdinalIgnoreCase)
+                || relativePath.StartsWith(folderPath + "/", StringComparison.OrdinalIgnoreCase);
         }
 
         // Patterns that contain '/' are matched against the whole relative path, and all others
@@ -1933,7 +1916,7 @@ internal sealed class VirtualSyncRootHost : IDisposable
 
         try
         {
-            payload = CloudFilterHelpers.ParseIdentity((*callbackInfo).FileIdentity, (*callbackInfo).FileIdentityLength);
+            payload = CloudFilterHelpers.ParseIdentity(callbackInfo->FileIdentity, callbackInfo->FileIdentityLength);
             // The path is marked as provider-managed while data is written, so the watcher's
             // Changed events from hydration are not queued as local uploads.
             MarkProviderManagedPath(payload.RelativePath);
@@ -1949,8 +1932,8 @@ internal sealed class VirtualSyncRootHost : IDisposable
 
             ProviderStatusEvents.Transfer("start", "download", transferId, transferName, payload.RelativePath, 0, expectedBytes);
 
-            long requiredOffset = (*callbackParameters).Anonymous.FetchData.RequiredFileOffset;
-            long requestedLength = (*callbackParameters).Anonymous.FetchData.RequiredLength;
+            long requiredOffset = callbackParameters->Anonymous.FetchData.RequiredFileOffset;
+            long requestedLength = callbackParameters->Anonymous.FetchData.RequiredLength;
             // Negative offsets or lengths from the platform are clamped to 0.
             if (requiredOffset < 0)
             {
@@ -2038,9 +2021,9 @@ internal sealed class VirtualSyncRootHost : IDisposable
 
     private static unsafe void OnCancelFetchData(CF_CALLBACK_INFO* callbackInfo, CF_CALLBACK_PARAMETERS* callbackParameters)
     {
-        long length = (*callbackParameters).Anonymous.Cancel.Anonymous.FetchData.Length;
-        long offset = (*callbackParameters).Anonymous.Cancel.Anonymous.FetchData.FileOffset;
-        Console.WriteLine($"Hydrering annulleret for {(*callbackInfo).NormalizedPath} ved offset {offset} længde {length}.");
+        long length = callbackParameters->Anonymous.Cancel.Anonymous.FetchData.Length;
+        long offset = callbackParameters->Anonymous.Cancel.Anonymous.FetchData.FileOffset;
+        Console.WriteLine($"Hydrering annulleret for {callbackInfo->NormalizedPath} ved offset {offset} længde {length}.");
     }
 
     /// <summary>
@@ -2070,8 +2053,8 @@ internal sealed class VirtualSyncRootHost : IDisposable
     {
         CF_OPERATION_INFO operationInfo = CloudFilterHelpers.BuildOperationInfo(*callbackInfo, CF_OPERATION_TYPE.CF_OPERATION_TYPE_ACK_DEHYDRATE);
         CF_OPERATION_PARAMETERS operation = CloudFilterHelpers.BuildAckDehydrateOperation(
-            (*callbackInfo).FileIdentity,
-            (*callbackInfo).FileIdentityLength,
+            callbackInfo->FileIdentity,
+            callbackInfo->FileIdentityLength,
             status);
 
         CloudFilterHelpers.ThrowOnFailure(PInvoke.CfExecute(in operationInfo, ref operation), "Kunne ikke svare paa frigoer lokal plads");
@@ -2084,17 +2067,17 @@ internal sealed class VirtualSyncRootHost : IDisposable
 
     private static unsafe void OnNotifyDehydrateCompletion(CF_CALLBACK_INFO* callbackInfo, CF_CALLBACK_PARAMETERS* callbackParameters)
     {
-        Console.WriteLine($"Lokal data frigjort for {(*callbackInfo).NormalizedPath}.");
+        Console.WriteLine($"Lokal data frigjort for {callbackInfo->NormalizedPath}.");
     }
 
     private unsafe void HandleDelete(CF_CALLBACK_INFO* callbackInfo, CF_CALLBACK_PARAMETERS* callbackParameters)
     {
         try
         {
-            CF_CALLBACK_DELETE_FLAGS flags = (*callbackParameters).Anonymous.Delete.Flags;
+            CF_CALLBACK_DELETE_FLAGS flags = callbackParameters->Anonymous.Delete.Flags;
             if ((flags & CF_CALLBACK_DELETE_FLAGS.CF_CALLBACK_DELETE_FLAG_IS_UNDELETE) == 0)
             {
-                FileIdentityPayload payload = CloudFilterHelpers.ParseIdentity((*callbackInfo).FileIdentity, (*callbackInfo).FileIdentityLength);
+                FileIdentityPayload payload = CloudFilterHelpers.ParseIdentity(callbackInfo->FileIdentity, callbackInfo->FileIdentityLength);
                 // A delete is forwarded to the cloud only when the provider did not cause it.
                 // Paths under provider management and deletes suppressed by a remote-deletion
                 // sweep are acknowledged without touching the remote side.
@@ -2206,7 +2189,7 @@ internal sealed class VirtualSyncRootHost : IDisposable
 
     private static unsafe void OnNotifyDeleteCompletion(CF_CALLBACK_INFO* callbackInfo, CF_CALLBACK_PARAMETERS* callbackParameters)
     {
-        Console.WriteLine($"Lokal placeholder slettet for {(*callbackInfo).NormalizedPath}.");
+        Console.WriteLine($"Lokal placeholder slettet for {callbackInfo->NormalizedPath}.");
     }
 
     private static unsafe void IgnoreCallback(CF_CALLBACK_INFO* callbackInfo, CF_CALLBACK_PARAMETERS* callbackParameters)
